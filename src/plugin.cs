@@ -1984,7 +1984,7 @@ namespace SimplePiano
         }
 
         // 音源名最后一个 "_" 之后的部分（如 C#3）→ MIDI；解析不了返回 -1
-        static int ParseNoteMidi(string name)
+        internal static int ParseNoteMidi(string name)
         {
             try
             {
