@@ -1224,6 +1224,7 @@ namespace SimplePiano
             {
                 Event e = Event.current;
                 if (e == null) return;
+                if (DragKeyboardInEditMode(e)) { e.Use(); return; }
 
                 // The F-keys work whether or not the panel is open; only the toggle key checks the
                 // scene.
