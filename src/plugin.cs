@@ -938,7 +938,7 @@ namespace SimplePiano
                 {
                     _kbDragging = true;
                     _kbDragStart = e.mousePosition;
-                    _kbDragOrigin = new Vector2(_kbX != null ? _kbX.Value : kb.x, _kbY != null ? _kbY.Value : kb.y);
+                    _kbDragOrigin = new Vector2(kb.x + 10f, kb.y + 84f);   // 键盘当前左上角（自动位置时也从这里开始）
                     return true;
                 }
                 if (_kbDragging && e.type == EventType.MouseDrag)
