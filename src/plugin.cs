@@ -2181,8 +2181,8 @@ namespace SimplePiano
             try
             {
                 IList keys = _keysField == null ? null : _keysField.GetValue(_logic) as IList;
-                if (keys == null || idx < 0 || idx >= keys.Count) { V("本地播放：键列表不可用"); return; }
-                Sound snd = keys[idx] as Sound;
+                if (keys == null || idx < 0 || idx / InstrOct() >= keys.Count) { V("本地播放：键列表不可用"); return; }
+                Sound snd = keys[idx / InstrOct()] as Sound;
                 if (snd == null) { V("本地播放：Sound 为空"); return; }
                 AudioClip clip = null;
                 if (snd.Sounds != null && snd.Sounds.Length > 0)
@@ -2205,7 +2205,7 @@ namespace SimplePiano
                     _localAudio.playOnAwake = false;
                 }
                 _localAudio.transform.position = PlayerAvatar.instance != null ? PlayerAvatar.instance.transform.position : Vector3.zero;
-                _localAudio.pitch = 1f;
+                _localAudio.pitch = Mathf.Pow(2f, (idx % InstrOct()) / 12f);
                 // Clamp01 caps the configured 0.05..1.5 range at 1, so 1.2 and 1.5 both play at
                 // full volume.
                 _localAudio.volume = Mathf.Clamp01(_volume == null ? 0.8f : _volume.Value);
