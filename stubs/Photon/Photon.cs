@@ -57,7 +57,7 @@ namespace Photon.Pun
     {
         public int ViewID { get; set; }
         public bool IsMine { get; set; }
-        public ViewSynchronization Synchronization { get; set; } = ViewSynchronization.Unreliable;
+        public ViewSynchronization Synchronization { get; set; }
         public List<Component> ObservedComponents { get; set; } = new List<Component>();
 
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
