@@ -132,6 +132,8 @@ namespace SimplePiano
         internal static readonly byte NoteEventCode = 180;
         // 事件码：房主→所有客机（事件码与客户端→房主 NoteEventCode 分开，避免同一事件在房主端进过滤逻辑形成回环）
         internal static readonly byte HostNoteEventCode = 185;
+        // 房主联网生成的琴带上这个标记（InstantiationData），客机据此认出它，不会把关卡里的乐器当成它
+        internal static readonly string HostPianoTag = "SimplePiano";
 
         internal static int LastLocalIdx { get { return _lastLocalIdx; } }
         internal static float LastLocalAt { get { return _lastLocalAt; } }
@@ -666,9 +668,9 @@ namespace SimplePiano
             {
                 if (_piano != null)
                 {
-                    // A networked instance in a room goes through PhotonNetwork.Destroy so other
-                    // peers remove it too. Anything else is destroyed locally.
-                    if (_piano.GetComponent<PhotonView>() != null && PhotonNetwork.InRoom)
+                    // An owned networked instance in a room goes through PhotonNetwork.Destroy so
+                    // other peers remove it too. Anything else is destroyed locally.
+                    if (PhotonNetwork.InRoom && _piano.GetComponent<PhotonView>() != null && _piano.GetComponent<PhotonView>().IsMine)
                         PhotonNetwork.Destroy(_piano);
                     else
                         UnityEngine.Object.Destroy(_piano);
@@ -759,9 +761,9 @@ namespace SimplePiano
             if (_piano != null) return;
 
             bool inRoom = PhotonNetwork.InRoom;
-            if (!PianoSceneAllowed()) { LogSpawnWait("不在关卡场景（商店/卡车不生成）"); return; }
-            if (LevelGenerator.Instance == null) { LogSpawnWait("LevelGenerator 为空"); return; }
-            if (!LevelGenerator.Instance.Generated) { LogSpawnWait("关卡还在生成"); return; }
+            if (!PianoSceneAllowed()) { _joinSeenAt = Time.unscaledTime; LogSpawnWait("不在关卡场景（商店/卡车不生成）"); return; }
+            if (LevelGenerator.Instance == null) { _joinSeenAt = Time.unscaledTime; LogSpawnWait("LevelGenerator 为空"); return; }
+            if (!LevelGenerator.Instance.Generated) { _joinSeenAt = Time.unscaledTime; LogSpawnWait("关卡还在生成"); return; }
 
             try
             {
@@ -770,7 +772,7 @@ namespace SimplePiano
                 // view ID.
                 if (inRoom && PhotonNetwork.IsMasterClient)
                 {
-                    _piano = PhotonNetwork.Instantiate(InstrPath(), pos, Quaternion.identity, 0, null);
+                    _piano = PhotonNetwork.Instantiate(InstrPath(), pos, Quaternion.identity, 0, new object[] { HostPianoTag });
                 }
                 else if (inRoom)
                 {
@@ -779,9 +781,10 @@ namespace SimplePiano
                     {
                         if (found[i] == null) continue;
                         PhotonView view = found[i].GetComponent<PhotonView>();
-                        // ViewID 0 marks a view without a network ID. Only a networked instance is
-                        // taken to be the host's.
-                        if (view != null && view.ViewID != 0)
+                        // ViewID 0 marks a view without a network ID. Only a networked instance that
+                        // carries the host's tag is taken to be the host's; a level's loot has none.
+                        if (view != null && view.ViewID != 0 && view.InstantiationData != null
+                            && view.InstantiationData.Length > 0 && HostPianoTag.Equals(view.InstantiationData[0]))
                         {
                             _piano = found[i].gameObject;
                             break;
@@ -1147,8 +1150,8 @@ namespace SimplePiano
         }
 
         // =================================================================
-        // 多人：客机把音符索引发给房主，房主用原版 MusicKeyPressedRPC 发给其他人，
-        // 并再发一个 HostNoteEventCode 事件，客机收到后用自己的钢琴 PlayKey 发声。
+        // 多人：客机把音符索引发给房主，房主用原版 MusicKeyPressedRPC 发给发送者以外的其他人，
+        // 并再发一个 HostNoteEventCode 事件，客机的琴是本地幽灵琴时用它的 PlayKey 发声。
         // =================================================================
         static void OnPhotonEvent(EventData e)
         {
@@ -1164,9 +1167,10 @@ namespace SimplePiano
                     byte[] bd = e.CustomData as byte[];
                     if (bd == null || bd.Length < 1) return;
                     int idx = bd[0];
-                    // The note is played on this peer's own instance. _lastLocalIdx and
-                    // _lastLocalAt update only when PlayKey succeeded.
-                    if (PlayViaPlayKey(idx))
+                    // The host's RPC already sounded the note on a networked instance, so only a
+                    // local ghost plays it here. _lastLocalIdx and _lastLocalAt update only when
+                    // PlayKey succeeded.
+                    if ((_pianoView == null || _pianoView.ViewID == 0) && PlayViaPlayKey(idx))
                     {
                         _lastLocalIdx = idx;
                         _lastLocalAt = Time.unscaledTime;
@@ -1184,20 +1188,27 @@ namespace SimplePiano
                 byte[] d = e.CustomData as byte[];
                 if (d == null || d.Length < 1) return;
                 int idx2 = d[0];
+                if (idx2 >= InstrKeyLimit()) return;
 
                 // 声音从钢琴当前位置发出
                 if (_grab != null) _grab.midPoint = _piano.transform.position;
 
-                // 原版 RPC 发给其他玩家
-                _pianoView.RPC("MusicKeyPressedRPC", RpcTarget.Others, idx2, 0);
+                // 原版 RPC 发给其他玩家（发来音符的客机自己已经发过声，不再发给它）
+                List<int> relayTo = new List<int>();
+                foreach (Photon.Realtime.Player p in PhotonNetwork.PlayerListOthers)
+                {
+                    if (p.ActorNumber == e.Sender) continue;
+                    _pianoView.RPC("MusicKeyPressedRPC", p, idx2, 0);
+                    relayTo.Add(p.ActorNumber);
+                }
 
                 // 再转发给其他客机
                 try
                 {
-                    // Receivers Others means every peer except the host gets this event, including
+                    // The event goes to the same players as the RPC: every peer except the host and
                     // the client that sent the note.
                     PhotonNetwork.RaiseEvent(HostNoteEventCode, new byte[] { (byte)idx2 },
-                        new RaiseEventOptions { Receivers = ReceiverGroup.Others }, SendOptions.SendReliable);
+                        new RaiseEventOptions { TargetActors = relayTo.ToArray() }, SendOptions.SendReliable);
                 }
                 catch { }
             }

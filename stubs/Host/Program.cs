@@ -36,6 +36,8 @@ static class Program
         Directory.CreateDirectory(BepInEx.Paths.ConfigPath);
         PhotonNetwork.InRoom = room != "single";
         PhotonNetwork.IsMasterClient = room == "host";
+        // The room's other players: the master is actor 1, a client actor 2, and actor 3 one more client
+        if (room != "single") PhotonNetwork.PlayerListOthers = new[] { new Photon.Realtime.Player(room == "host" ? 2 : 1), new Photon.Realtime.Player(3) };
         BuildWorld();
         Console.WriteLine("[Host] level running, room=" + room + ", config=" + BepInEx.Paths.ConfigPath);
 
@@ -89,6 +91,8 @@ static class Program
             prefab.AddComponent<Renderer>();
             Resources.Register(InstrumentPaths[i], prefab);
         }
+        // A piano lying in the level as loot: networked, but not the master's hidden instrument
+        UnityEngine.Object.Instantiate(Resources.Load<GameObject>(InstrumentPaths[0]), new Vector3(30f, 0f, 30f), Quaternion.identity).GetComponent<PhotonView>().ViewID = 3001;
     }
 
     // Kept apart so that MoreUIPanel's assembly is loaded only with --moreui
@@ -137,11 +141,13 @@ static class Program
                 break;
             case "event":
                 string[] e = arg.Split(' ');
-                PhotonNetwork.NetworkingClient.OnEvent(new EventData { Code = byte.Parse(e[0]), CustomData = new[] { byte.Parse(e[1]) } });
+                // From the master when this one is a client, else from the client, actor 2
+                PhotonNetwork.NetworkingClient.OnEvent(new EventData { Code = byte.Parse(e[0]), CustomData = new[] { byte.Parse(e[1]) }, Sender = PhotonNetwork.IsMasterClient ? 2 : 1 });
                 break;
             case "hostpiano":
                 GameObject piano = UnityEngine.Object.Instantiate(Resources.Load<GameObject>(InstrumentPaths[0]), new Vector3(0f, -4000f, 0f), Quaternion.identity);
                 piano.GetComponent<PhotonView>().ViewID = 2001;
+                piano.GetComponent<PhotonView>().InstantiationData = new object[] { "SimplePiano" };   // as the master's plug-in spawns it
                 Console.WriteLine("[Host] the master's networked piano arrived, ViewID=2001");
                 break;
             case "input":

@@ -10,7 +10,7 @@ using UnityEngine;
 
 namespace Photon.Pun
 {
-    public enum RpcTarget { All, Others }
+    public enum RpcTarget { All }
 
     public enum ViewSynchronization { Off, Unreliable }
 
@@ -20,12 +20,14 @@ namespace Photon.Pun
 
         public static bool InRoom { get; set; }
         public static bool IsMasterClient { get; set; }
+        public static Player[] PlayerListOthers { get; set; } = new Player[0];
         public static LoadBalancingClient NetworkingClient { get; } = new LoadBalancingClient();
 
         public static bool RaiseEvent(byte eventCode, object eventContent, RaiseEventOptions raiseEventOptions, SendOptions sendOptions)
         {
             byte[] bytes = eventContent as byte[];
-            Console.WriteLine("[Photon] RaiseEvent " + eventCode + " → " + raiseEventOptions.Receivers
+            Console.WriteLine("[Photon] RaiseEvent " + eventCode + " → "
+                + (raiseEventOptions.TargetActors != null ? "Actors " + string.Join(", ", raiseEventOptions.TargetActors) : raiseEventOptions.Receivers.ToString())
                 + " [" + (bytes == null ? "" : string.Join(", ", bytes)) + "]");
             return true;
         }
@@ -41,6 +43,7 @@ namespace Photon.Pun
             {
                 view.ViewID = ++lastViewId;
                 view.IsMine = true;
+                view.InstantiationData = data;
             }
             Console.WriteLine("[Photon] Instantiate " + prefabName + " ViewID=" + (view == null ? 0 : view.ViewID));
             return go;
@@ -59,11 +62,17 @@ namespace Photon.Pun
         public bool IsMine { get; set; }
         public ViewSynchronization Synchronization { get; set; }
         public List<Component> ObservedComponents { get; set; } = new List<Component>();
+        public object[] InstantiationData { get; set; }
+
+        // To one player only: printed, as nothing runs here for another player
+        public void RPC(string methodName, Player targetPlayer, params object[] parameters)
+        {
+            Console.WriteLine("[Photon] RPC " + methodName + "(" + string.Join(", ", parameters) + ") → Player " + targetPlayer.ActorNumber + " ViewID=" + ViewID);
+        }
 
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
             Console.WriteLine("[Photon] RPC " + methodName + "(" + string.Join(", ", parameters) + ") → " + target + " ViewID=" + ViewID);
-            if (target != RpcTarget.All) return;
             foreach (Component c in gameObject.GetComponentsInChildren<Component>(true))
             {
                 MethodInfo m = c.GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
@@ -82,6 +91,15 @@ namespace Photon.Realtime
     public class RaiseEventOptions
     {
         public ReceiverGroup Receivers { get; set; }
+        public int[] TargetActors { get; set; }
+    }
+
+    // Another player in the room, set up by the host
+    public class Player
+    {
+        public Player(int actorNumber) { ActorNumber = actorNumber; }
+
+        public int ActorNumber { get; private set; }
     }
 
     public class LoadBalancingClient
@@ -107,6 +125,7 @@ namespace ExitGames.Client.Photon
     public class EventData
     {
         public byte Code { get; set; }
+        public int Sender { get; set; }
         public object CustomData { get; set; }
     }
 

@@ -30,6 +30,7 @@ public class PlayTests
         }
         string client = Run("--room client", "wait 5.5", "wait 2.5");
         Assert.DoesNotContain("幽灵琴", After(client, "wait 5.5"));
+        Assert.DoesNotContain("ViewID=3001", client);
         Assert.Contains("[钢琴] 未找到房主的钢琴，已生成本地幽灵琴（仅本地发声）", After(client, "wait 2.5"));
     }
 
@@ -116,12 +117,15 @@ public class PlayTests
     public void Relay_TheMasterPassesAClientsNoteOnAndAClientPlaysTheMasters()
     {
         string master = After(Run("--room host", "wait 0.1", "event 180 12"), "event 180 12");
-        Assert.Contains("[Photon] RPC MusicKeyPressedRPC(12, 0) → Others ViewID=1001", master);
-        Assert.Contains("[Photon] RaiseEvent 185 → Others [12]", master);
+        Assert.Contains("[Photon] RPC MusicKeyPressedRPC(12, 0) → Player 3 ViewID=1001", master);
+        Assert.DoesNotContain("→ Player 2", master);
+        Assert.Contains("[Photon] RaiseEvent 185 → Actors 3 [12]", master);
         Assert.DoesNotContain("[Audio]", master);
         string client = Run("--room client", "hostpiano", "event 185 12", "event 180 12");
-        Assert.Contains("[Audio] Valuable Manor Piano: Piano_G#3 pitch=1.000", After(client, "event 185 12"));
+        Assert.DoesNotContain("[Audio]", After(client, "event 185 12"));
         Assert.DoesNotContain("[Photon] R", After(client, "event 180 12"));
+        string ghost = Run("--room client", "wait 6.5", "event 185 12");
+        Assert.Contains("[Audio] Valuable Manor Piano: Piano_G#3 pitch=1.000", After(ghost, "event 185 12"));
     }
 
     [Fact]
