@@ -423,7 +423,7 @@ namespace SimplePiano
                 MethodInfo prefix = typeof(InputPrefixes).GetMethod("SkipPrefix",
                     BindingFlags.Static | BindingFlags.Public);
 
-                Type inputOj = typeof(UnityEngine.Input);
+                Type inputType = typeof(UnityEngine.Input);
                 foreach (Assembly asm in AppDomain.CurrentDomain.GetAssemblies())
                 {
                     string an = asm.GetName().Name;
@@ -475,7 +475,7 @@ namespace SimplePiano
                                 MethodBase callee = null;
                                 try { callee = m.Module.ResolveMethod(tok, null, null); } catch { }
                                 if (callee == null) continue;
-                                if (callee.DeclaringType != inputOj) continue;
+                                if (callee.DeclaringType != inputType) continue;
                                 // 按键 / 鼠标按钮的取值方法
                                 string n = callee.Name;
                                 if (n == "GetKey" || n == "GetKeyDown" || n == "GetKeyUp"
@@ -1692,10 +1692,10 @@ namespace SimplePiano
                     GUI.color = new Color(0.35f, 0.28f, 0.08f, 0.3f);
                     GUI.DrawTexture(pr, WhiteTex());
                     GUI.color = new Color(1f, 0.93f, 0.7f, 0.45f);
-                    int sti = 15;
-                    for (int st = 0; st < sti; st++)
+                    int lineCount = 15;
+                    for (int st = 0; st < lineCount; st++)
                     {
-                        float hx = x + (w - 20f) * (st / (float)(sti - 1)) + 10f;
+                        float hx = x + (w - 20f) * (st / (float)(lineCount - 1)) + 10f;
                         GUI.DrawTexture(new Rect(hx, keyTop, st % 5 == 0 ? 2f : 1.2f, h), WhiteTex());
                     }
                 }
@@ -2114,14 +2114,14 @@ namespace SimplePiano
             int m = midi - PianoBaseMidi;
             int instrOct = InstrOct();
             int keyLimit = InstrKeyLimit();
-            int lo = m / 4;
-            int maxM = instrOct * 3 - 1;
+            int group = m / 4;
+            int maxGroup = instrOct * 3 - 1;
             // The clamp leaves the top group open-ended, so notes above it get an offset larger
             // than 3 rather than a new group. For the banjo (4 octaves, limit 32), MIDI 84 gives
             // group 9 and index 36, which the bound check below rejects.
-            if (lo > maxM) lo = maxM;
-            int sem = midi - (PianoBaseMidi + 4 * lo);
-            int idx = instrOct * lo + sem;
+            if (group > maxGroup) group = maxGroup;
+            int sem = midi - (PianoBaseMidi + 4 * group);
+            int idx = instrOct * group + sem;
             // The index must stay below InstrKeyLimit(). It is also sent over the network as a
             // single byte, and the largest limit, 108, fits in one.
             if (idx < 0 || idx >= keyLimit)
