@@ -510,7 +510,6 @@ namespace SimplePiano
             int count = 0;
             MethodInfo boolPrefix = typeof(InputPrefixes).GetMethod("BoolPrefix", BindingFlags.Static | BindingFlags.Public);
             MethodInfo floatPrefix = typeof(InputPrefixes).GetMethod("FloatPrefix", BindingFlags.Static | BindingFlags.Public);
-            MethodInfo v2Prefix = typeof(InputPrefixes).GetMethod("Vector2Prefix", BindingFlags.Static | BindingFlags.Public);
             MethodInfo propPrefix = typeof(InputPrefixes).GetMethod("PropertyBoolPrefix", BindingFlags.Static | BindingFlags.Public);
             foreach (MethodInfo m in typeof(UnityEngine.Input).GetMethods(BindingFlags.Static | BindingFlags.Public))
             {
@@ -1361,7 +1360,7 @@ namespace SimplePiano
             // 曲目按钮起点
             float rx = x + 126f;
             // 左侧按钮：乐器切换
-            if (GUI.Button(new Rect(x, ty - 0f, 120f, 22f), "乐器: " + InstrNames[InstrIndex()]))
+            if (GUI.Button(new Rect(x, ty, 120f, 22f), "乐器: " + InstrNames[InstrIndex()]))
             {
                 // Cycles through InstrNames in order and wraps. The config is saved and the
                 // instance destroyed, so EnsurePiano spawns the new instrument within about 2 s.
@@ -1391,7 +1390,6 @@ namespace SimplePiano
 
             // 曲目名按钮：每页 4 首，当前曲目高亮
             float nx = rx + 156f;
-            int shown = 0;
             // The page is the one holding the selected song. Index 6 gives page 1, showing songs
             // 4..7; 9 songs make 3 pages.
             int page = _songs.Count > 0 ? _songIndex / 4 : 0;
@@ -1400,14 +1398,14 @@ namespace SimplePiano
                 int end = Mathf.Min(start + 4, _songs.Count);
                 for (int n = start; n < end; n++)
                 {
-                    float bw = Mathf.Min(180f, 150f);
-                    if (n == _songIndex) UnityEngine.GUI.color = new UnityEngine.Color(0.5f, 1f, 0.6f);   // 当前曲目高亮（绿色）
-                    if (UnityEngine.GUI.Button(new UnityEngine.Rect(nx, ty, bw, 22f), _songs[n].Name))
+                    float bw = 150f;
+                    if (n == _songIndex) GUI.color = new Color(0.5f, 1f, 0.6f);   // 当前曲目高亮（绿色）
+                    if (GUI.Button(new Rect(nx, ty, bw, 22f), _songs[n].Name))
                     {
                         _songPlaying = false; _songIndex = n; Log.LogInfo("[钢琴] 选曲: " + _songs[n].Name);
                     }
-                    UnityEngine.GUI.color = UnityEngine.Color.white;
-                    nx += bw + 4f; shown++;
+                    GUI.color = Color.white;
+                    nx += bw + 4f;
                 }
             }
             if (_songs.Count == 0) GUI.Label(new Rect(x + 156f, ty, w - 160f, 22f), "（Songs 目录为空：放 .mid/.txt 后按 ↻）");
@@ -1828,10 +1826,9 @@ namespace SimplePiano
         // 第 whiteIndex 个白键的音名
         static string NoteNameOf(int whiteIndex)
         {
-            int[] whiteSemis = new int[] { 0, 2, 4, 5, 7, 9, 11 };
             int oct = whiteIndex / 7;
             int i = whiteIndex % 7;
-            return NoteName(PianoBaseMidi + _octave * 12 + oct * 12 + whiteSemis[i]);
+            return NoteName(PianoBaseMidi + _octave * 12 + oct * 12 + WhiteOffsets[i]);
         }
 
         static string NoteName(int midi)
@@ -1954,7 +1951,7 @@ namespace SimplePiano
                     names[i] = s != null && s.Sounds != null && s.Sounds.Length > 0 && s.Sounds[0] != null ? s.Sounds[0].name : "?";
                     bases[i] = ParseNoteMidi(names[i]);
                 }
-                Log.LogInfo("[钢琴测量] 音源表: " + string.Join(", ", Array.ConvertAll(names, x => x)));
+                Log.LogInfo("[钢琴测量] 音源表: " + string.Join(", ", names));
 
                 float[] lastPitch = new float[n];
                 for (int i = 0; i < n; i++)
