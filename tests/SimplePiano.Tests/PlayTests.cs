@@ -1,7 +1,7 @@
 using System.Text.RegularExpressions;
 using static HostRun;
 
-// Jobs 3, 7, 9 to 15: the hidden instrument, playing it in each room, the panel and the test keys.
+// The hidden instrument, playing it in each room, the panel and the test keys.
 public class PlayTests
 {
     const string Spawned = "[钢琴] 隐形钢琴已生成";

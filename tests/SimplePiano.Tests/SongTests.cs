@@ -3,7 +3,7 @@ using BepInEx;
 using SimplePiano;
 using static HostRun;
 
-// The song library (src/Songs.cs) and job 8: listing, selecting and playing songs.
+// The song library (src/Songs.cs): listing, selecting and playing songs.
 public class SongTests
 {
     static List<Song> Load(string file, byte[] data)

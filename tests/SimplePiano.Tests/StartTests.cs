@@ -1,6 +1,6 @@
 using static HostRun;
 
-// Jobs 1, 2, 4, 5, 6 and 16: what the plug-in does when the host loads it, and how the panel takes
+// What the plug-in does when the host loads it, and how the panel takes
 // over the game's input.
 public class StartTests
 {
